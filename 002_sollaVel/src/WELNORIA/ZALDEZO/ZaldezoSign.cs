@@ -327,7 +327,7 @@ namespace sollaVel.ZALDEZO
             }
 
             XmlNode node = nodes.Item(nodes.Count - 1);
-            XmlNodeList signedInfoChildNodes = node.ChildNodes;
+            XmlNodeList signedInfoChildNodes = node.ParentNode.ChildNodes;
             XmlNode signatureValueNode = null;
             for (int i = 0; i < signedInfoChildNodes.Count; i++)
             {

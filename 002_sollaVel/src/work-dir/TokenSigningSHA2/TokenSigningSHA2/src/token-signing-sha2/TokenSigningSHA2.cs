@@ -1,4 +1,5 @@
 using Core.SignServer.Common;
+using Core.SignServer.JAVA;
 using Core.SignServer.Dto;
 using Core.SignServer.LibOffice;
 using Core.SignServer.LibPdf;
@@ -623,7 +624,7 @@ namespace sollaVel
                             if (!string.IsNullOrEmpty(fileContentOffice))
                             {
                                 File.WriteAllBytes(fileOfficeF, Convert.FromBase64String(fileContentOffice));
-                                var success = OfficeSinger.SignOfficeDocument(fileOfficeF, certificate, DateTime.Now);
+                                var success = OfficeServerSigning.SignFile(fileOfficeF, certificate);
                                 if (success)
                                 {
                                     if (File.Exists(fileOfficeF))
@@ -746,7 +747,7 @@ namespace sollaVel
                     {
                         client = GetClientService();
                         client.Process("takeTokenByPassCA", organization.username, organization.password, "2.0.1",
-                                                  "CA-SmartSign-Cloud-BH", giaodichToKhai, Utils.CompressFile.Compressbyte(bytes), out data);
+                                                  "CA-SmartSign-Cloud-BH", giaodichToKhai, Utils.CompressFile.Compressbyte(bytes), ref data);
                     }
                     catch (Exception ex)
                     {
@@ -1042,7 +1043,7 @@ namespace sollaVel
                         else
                             client = HostService.CreateService(serviceEndpointAddress1);
                         client.Process("takeTokenByPassCA", "", "", "2.0.1",
-                                    "CA-SmartSign-Cloud-Benh-Duyet-Ho-So", giaodichToKhai, Utils.CompressFile.Compressbyte(bytes), out data);
+                                    "CA-SmartSign-Cloud-Benh-Duyet-Ho-So", giaodichToKhai, Utils.CompressFile.Compressbyte(bytes), ref data);
                     }
                     catch (Exception ex)
                     {
@@ -1685,7 +1686,7 @@ namespace sollaVel
                                                             {
                                                                 client = GetClientService();
                                                                 client.Process("takeTokenByPassCA", organization.username, organization.password, "2.0.1",
-                                                                                    "CA-SmartSign-Cloud-BH", giaodichToKhai, Utils.CompressFile.Compressbyte(bytesSigned1), out data);
+                                                                                    "CA-SmartSign-Cloud-BH", giaodichToKhai, Utils.CompressFile.Compressbyte(bytesSigned1), ref data);
 
                                                             }
                                                             catch (Exception ex)
@@ -1793,7 +1794,7 @@ namespace sollaVel
         {
             try
             {
-                VersionApp versionApp = JsonConvert.DeserializeObject<VersionApp>(File.ReadAllText(Application.StartupPath + @"\" + CONST.LocalVersionApp));
+                VersionApp versionApp = JsonConvert.DeserializeObject<VersionApp>(File.ReadAllText(Path.Combine(Application.StartupPath, CONST.LocalVersionApp)));
                 if (versionApp != null)
                 {
                     version = versionApp.vrs == null ? "" : versionApp.vrs;

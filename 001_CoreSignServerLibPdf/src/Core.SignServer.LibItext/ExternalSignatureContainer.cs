@@ -1,0 +1,7 @@
+namespace Core.SignServer.LibItext
+{
+    // PLACEHOLDER (issue C fills it)
+    public class ExternalSignatureContainer
+    {
+    }
+}
