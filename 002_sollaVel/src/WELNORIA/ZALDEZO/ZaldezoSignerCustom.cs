@@ -58,7 +58,7 @@ namespace sollaVel.ZALDEZO
             XmlNode signNode = signNodes.Count > 0 ? signNodes.Item(0) : document.DocumentElement;
 
             string signatureId = "sigid-" + Guid.NewGuid().ToString();
-            SignedXml signedXml = CreateSignedXml();
+            PropertiesSignedXml signedXml = (PropertiesSignedXml)CreateSignedXml();
             signedXml.Signature.Id = signatureId;
             signedXml.AddReference(CreateReference(string.IsNullOrEmpty(dataId) ? "" : "#" + dataId));
 
@@ -69,6 +69,7 @@ namespace sollaVel.ZALDEZO
             XmlElement signingTimeElement = document.CreateElement("SigningTime");
             signingTimeElement.InnerText = signingTime;
             signedProperties.AppendChild(signingTimeElement);
+            signedXml.SignedProperties = signedProperties;
             qualifyingProperties.AppendChild(signedProperties);
             qualifyingProperties.AppendChild(document.CreateElement("UnsignProperties"));
             DataObject dataObject = new DataObject();
@@ -77,6 +78,7 @@ namespace sollaVel.ZALDEZO
 
             Reference propertiesReference = new Reference("#SignedProperties-" + signatureId);
             propertiesReference.Type = SignedPropertiesType;
+            propertiesReference.AddTransform(new XmlDsigExcC14NTransform());
             propertiesReference.DigestMethod = DigestUrl();
             signedXml.AddReference(propertiesReference);
 
@@ -87,7 +89,7 @@ namespace sollaVel.ZALDEZO
 
         private SignedXml CreateSignedXml()
         {
-            SignedXml signedXml = new SignedXml(document);
+            SignedXml signedXml = new PropertiesSignedXml(document);
             signedXml.SigningKey = privateKey;
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
             signedXml.SignedInfo.SignatureMethod = CONST.HASH_ALGORITHM_SHA256.Equals(digestAlgorithm)
@@ -104,6 +106,25 @@ namespace sollaVel.ZALDEZO
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             reference.DigestMethod = DigestUrl();
             return reference;
+        }
+
+        /// <summary>
+        /// Finds the SignedProperties, which stand in the signature's own Object, not yet in the document.
+        /// </summary>
+        private class PropertiesSignedXml : SignedXml
+        {
+            public XmlElement SignedProperties;
+
+            public PropertiesSignedXml(XmlDocument document) : base(document)
+            {
+            }
+
+            public override XmlElement GetIdElement(XmlDocument document, string idValue)
+            {
+                if (SignedProperties != null && SignedProperties.GetAttribute("Id") == idValue)
+                    return SignedProperties;
+                return base.GetIdElement(document, idValue);
+            }
         }
 
         private string DigestUrl()

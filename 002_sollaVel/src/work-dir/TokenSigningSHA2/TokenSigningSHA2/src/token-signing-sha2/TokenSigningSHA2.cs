@@ -246,6 +246,7 @@ namespace sollaVel
                     if (item.GetSerialNumberString().ToUpper() == x509Certificate.GetSerialNumberString().ToUpper())
                     {
                         certificate = item;
+                        rsaCryptoService = (RSACryptoServiceProvider)certificate.PrivateKey;
                         var keys = certificate.SignatureAlgorithm.FriendlyName;
                         if (keys != null)
                         {
@@ -1850,7 +1851,7 @@ namespace sollaVel
             string outPut;
             if (lengthHash == 0)
             {
-                outPut = CryptoConfig.MapNameToOID("1.3.14.3.2.26");//sha1
+                outPut = "1.3.14.3.2.26";//sha1
 
                 X509Certificate2 oX509Certificate = new X509Certificate2(Convert.FromBase64String(certBase64));
 
@@ -1858,7 +1859,7 @@ namespace sollaVel
 
                 if (signAlg.Contains("SHA256RSA"))
                 {
-                    outPut = CryptoConfig.MapNameToOID("2.16.840.1.101.3.4.2.1");//sha256
+                    outPut = "2.16.840.1.101.3.4.2.1";//sha256
                 }
             }
             else
@@ -1866,16 +1867,16 @@ namespace sollaVel
                 switch (lengthHash)
                 {
                     case 20:
-                        outPut = CryptoConfig.MapNameToOID("1.3.14.3.2.26");//sha1
+                        outPut = "1.3.14.3.2.26";//sha1
                         break;
                     case 32:
-                        outPut = CryptoConfig.MapNameToOID("2.16.840.1.101.3.4.2.1");//sha256
+                        outPut = "2.16.840.1.101.3.4.2.1";//sha256
                         break;
                     case 64:
-                        outPut = CryptoConfig.MapNameToOID("2.16.840.1.101.3.4.2.3");
+                        outPut = "2.16.840.1.101.3.4.2.3";
                         break;
                     default:
-                        outPut = CryptoConfig.MapNameToOID("1.3.14.3.2.26");//sha1
+                        outPut = "1.3.14.3.2.26";//sha1
                         break;
                 }
             }

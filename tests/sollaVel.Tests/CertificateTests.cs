@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace sollaVel.Tests
+{
+    [Collection("program")]
+    public class CertificateTests
+    {
+        private readonly ProgramFixture program;
+        private readonly string certBase64 = Convert.ToBase64String(TestCertificate.User.RawData);
+
+        public CertificateTests(ProgramFixture program)
+        {
+            this.program = program;
+            TestCertificate.FromStore("sollaVel Test User 2");
+        }
+
+        private string SelectCertificate(string key)
+        {
+            Task<string> reply = Task.Run(() => program.Send("{\"nonce\":\"n0\",\"initMsg\":\"00\"}"));
+            for (int i = 0; i < 100 && !reply.IsCompleted; i++)
+            {
+                Thread.Sleep(300);
+                var search = Process.Start(new ProcessStartInfo("xdotool", "search --name ^Cancel$") { UseShellExecute = false, RedirectStandardOutput = true });
+                if (search.StandardOutput.ReadToEnd().Trim().Length > 0)
+                {
+                    Process.Start("xdotool", "key " + key).WaitForExit();
+                    break;
+                }
+            }
+            return reply.Result;
+        }
+
+        [Fact]
+        public void J2_Command00ReturnsTheChosenCertificateAndCancelAnError()
+        {
+            var reply = JObject.Parse(SelectCertificate("Return"));
+            Assert.Equal("0", (string)reply["result"]);
+            var chosen = new X509Certificate2(Convert.FromBase64String((string)reply["cert"]));
+            Assert.Equal(chosen.SerialNumber, (string)reply["serial"]);
+            Assert.Equal("1.0.0", (string)reply["version"]);
+
+            string cancelled = SelectCertificate("Escape");
+            Assert.Contains("\"result\":\"101\"", cancelled);
+            Assert.Contains(Core.SignServer.Dto.ErrorMsg.SelectCertErr, cancelled);
+        }
+
+        [Fact]
+        public void J4_XmlArrayIsSignedWithTheUserCertificate()
+        {
+            var items = Enumerable.Range(0, 2).Select(i =>
+                Convert.ToBase64String(Utils.CompressFile.Compressbyte(Encoding.UTF8.GetBytes(
+                    "<HoSo>\n  <NoiDung><A>" + i + "</A></NoiDung>\n  <CKy_Dvi/>\n</HoSo>"))) + "`HoSo`CKy_Dvi").ToArray();
+            var reply = JObject.Parse(program.Send(JsonConvert.SerializeObject(new { nonce = "n4", initMsg = "01", command = "01", certBase64, message = items })));
+
+            Assert.Equal("0", (string)reply["result"]);
+            Assert.Equal(2, reply["message"].Count());
+            foreach (string signed in reply["message"])
+            {
+                var document = new XmlDocument { PreserveWhitespace = true };
+                document.LoadXml(Encoding.UTF8.GetString(Utils.CompressFile.Decompressbyte(Convert.FromBase64String(signed))));
+                var signature = (XmlElement)document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0];
+                var signedXml = new SignedXml(document);
+                signedXml.LoadXml(signature);
+                Assert.True(signedXml.CheckSignature(TestCertificate.User, true));
+                Assert.Equal("CKy_Dvi", signature.ParentNode.Name);
+            }
+        }
+
+        [Fact]
+        public void J5_HashIsSignedWithTheUserKeyAndAnUnknownCertificateGetsAnError()
+        {
+            using (RSA publicKey = TestCertificate.User.GetRSAPublicKey())
+            {
+                foreach (HashAlgorithm algorithm in new HashAlgorithm[] { SHA256.Create(), SHA1.Create() })
+                {
+                    byte[] hash = algorithm.ComputeHash(Encoding.UTF8.GetBytes("hello"));
+                    var reply = JObject.Parse(program.Send(JsonConvert.SerializeObject(new { nonce = "n5", initMsg = "01", command = "01", certBase64, message = Convert.ToBase64String(hash) })));
+                    Assert.Equal("0", (string)reply["result"]);
+                    Assert.True(publicKey.VerifyHash(hash, Convert.FromBase64String((string)reply["message"]),
+                        hash.Length == 32 ? HashAlgorithmName.SHA256 : HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+                }
+            }
+            string otherCertificate = File.ReadAllText("/etc/ssl/certs/ca-certificates.crt").Split(new[] { "-----" }, StringSplitOptions.None)[2];
+            string error = program.Send(JsonConvert.SerializeObject(new { nonce = "n5", initMsg = "01", command = "01", certBase64 = otherCertificate.Replace("\n", ""), message = Convert.ToBase64String(new byte[32]) }));
+            Assert.Contains("\"result\":\"101\"", error);
+        }
+    }
+}
