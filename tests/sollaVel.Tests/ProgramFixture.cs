@@ -8,23 +8,37 @@ using Xunit;
 namespace sollaVel.Tests
 {
     /// <summary>
-    /// Starts sollaVel.exe (under Mono, on the DISPLAY the test run has) and talks to it as a page does.
+    /// Starts the stand-in server (stubs/Server, built beforehand) and sollaVel.exe (under Mono, on the DISPLAY
+    /// the test run has), and talks to the program as a page does.
     /// </summary>
     public class ProgramFixture : IDisposable
     {
         private readonly Process program;
+        private readonly Process server;
+
+        public string Data { get; } = Path.Combine(Path.GetTempPath(), "sollavel-test-" + Guid.NewGuid());
 
         public ProgramFixture()
         {
+            var serverStart = new ProcessStartInfo("dotnet", $"stubs/Server/bin/Debug/net10.0/Server.dll --data \"{Data}\"")
+            { UseShellExecute = false, WorkingDirectory = TestCertificate.RepositoryRoot };
+            serverStart.EnvironmentVariables["Logging__LogLevel__Default"] = "Warning";
+            server = Process.Start(serverStart);
+            WaitForPort(18080);
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             Directory.CreateDirectory(Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"));
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sollaVel.exe");
-            program = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) });
-            for (int i = 0; i < 100; i++)
+            program = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) });
+            WaitForPort(2356);
+        }
+
+        private static void WaitForPort(int port)
+        {
+            for (int i = 0; i < 150; i++)
             {
                 try
                 {
-                    using (new TcpClient("127.0.0.1", 2356))
+                    using (new TcpClient("127.0.0.1", port))
                         return;
                 }
                 catch (SocketException)
@@ -32,7 +46,7 @@ namespace sollaVel.Tests
                     Thread.Sleep(200);
                 }
             }
-            throw new Exception("sollaVel did not start listening on 2356" + (program.HasExited ? ", exit " + program.ExitCode + ": " + program.StandardError.ReadToEnd() : ""));
+            throw new Exception("nothing listens on " + port);
         }
 
         /// <summary>Sends one message; returns the first reply, or null when none came in time.</summary>
@@ -54,6 +68,8 @@ namespace sollaVel.Tests
         {
             if (!program.HasExited)
                 program.Kill();
+            if (!server.HasExited)
+                server.Kill();
         }
     }
 

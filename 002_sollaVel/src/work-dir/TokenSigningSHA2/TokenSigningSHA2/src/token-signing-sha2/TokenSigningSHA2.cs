@@ -1115,7 +1115,7 @@ namespace sollaVel
                                 X509Certificate x509CertificateFromCert = ZaldezoSign.GetX509Cert(rs.cert.certificates[0]);
                                 X509Certificate[] certificates = new[] { x509CertificateFromCert };
                                 certBase64 =rs.cert.certificates[0];
-                                X509Certificate2 oX509Certificate = new X509Certificate2(Encoding.UTF8.GetBytes(certBase64));
+                                X509Certificate2 oX509Certificate = new X509Certificate2(Convert.FromBase64String(certBase64));
                                 var date = DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss");
                                 string nodeID = null;
                                 byte[] fileSignature = null;
