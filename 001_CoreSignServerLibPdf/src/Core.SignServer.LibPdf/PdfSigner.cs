@@ -60,7 +60,7 @@ namespace Core.SignServer.LibPdf
         {
             string certInBase64 = Convert.ToBase64String(cert.RawData);
             string hashAlgorithm = cert.SignatureAlgorithm.FriendlyName;
-            HashObject hashObject = CreateHash(content, certInBase64, sigInfo, signFieldName, signDate, companyName, "1.3.14.3.2.26");
+            HashObject hashObject = CreateHash(content, certInBase64, sigInfo, signFieldName, signDate, companyName, hashAlgorithm);
             byte[] textToSign = Convert.FromBase64String(hashObject.HashValue);
             byte[] signedInfo = null;
 
