@@ -12,9 +12,9 @@ namespace sollaVel.Tests
 {
     public class PdfSignerTests
     {
-        private const string Field = "0101234567";
+        internal const string Field = "0101234567";
 
-        private static string TwoPagePdf()
+        internal static string TwoPagePdf()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
             using (var fs = new FileStream(path, FileMode.Create))
@@ -30,7 +30,7 @@ namespace sollaVel.Tests
             return path;
         }
 
-        private static void AssertSigned(byte[] pdf)
+        internal static void AssertSigned(byte[] pdf)
         {
             var fields = new PdfReader(pdf).AcroFields;
             var pkcs7 = fields.VerifySignature(Field);
