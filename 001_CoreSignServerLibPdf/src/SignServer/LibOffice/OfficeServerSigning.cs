@@ -46,7 +46,7 @@ namespace Core.SignServer.LibOffice
                 {
                     manifestHashAlgorithm = Utils.ManifestHashAlgorithmSha256;
                 }
-                System.Security.Cryptography.Xml.DataObject dataObject = Utils.CreateOfficeObject(signatureID, manifestHashAlgorithm, signPlaceId, "");
+                System.Security.Cryptography.Xml.DataObject dataObject = Utils.CreateOfficeObject(signatureID, manifestHashAlgorithm, signPlaceId, System.Windows.Forms.Application.StartupPath + System.Configuration.ConfigurationManager.AppSettings["HtmlTemplate"]);
                 Reference dataObjectReference = new Reference("#" + Utils.OfficeObjectID);
 
 
