@@ -64,7 +64,7 @@ namespace sollaVel.Tests
             File.Delete(path);
         }
 
-        private static string MakeDocx()
+        internal static string MakeDocx()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".docx");
             using (Package package = Package.Open(path, FileMode.Create))
@@ -80,7 +80,7 @@ namespace sollaVel.Tests
             return path;
         }
 
-        private static void Verify(string path)
+        internal static void Verify(string path, X509Certificate2 certificate = null)
         {
             using (Package package = Package.Open(path, FileMode.Open, FileAccess.Read))
             {
@@ -93,7 +93,7 @@ namespace sollaVel.Tests
                 }
                 SignedXml signedXml = new SignedXml(doc);
                 signedXml.LoadXml(doc.DocumentElement);
-                Assert.True(signedXml.CheckSignature(TestCertificate.User, true));
+                Assert.True(signedXml.CheckSignature(certificate ?? TestCertificate.User, true));
 
                 XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
                 ns.AddNamespace("ds", Dsig);

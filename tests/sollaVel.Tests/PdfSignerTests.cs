@@ -30,14 +30,14 @@ namespace sollaVel.Tests
             return path;
         }
 
-        internal static void AssertSigned(byte[] pdf)
+        internal static void AssertSigned(byte[] pdf, X509Certificate2 certificate = null)
         {
             var fields = new PdfReader(pdf).AcroFields;
             var pkcs7 = fields.VerifySignature(Field);
             Assert.True(pkcs7.Verify());
             Assert.True(fields.SignatureCoversWholeDocument(Field));
             Assert.Equal(2f, fields.GetFieldPositions(Field)[0]);
-            Assert.Equal(TestCertificate.User.RawData, pkcs7.SigningCertificate.GetEncoded());
+            Assert.Equal((certificate ?? TestCertificate.User).RawData, pkcs7.SigningCertificate.GetEncoded());
         }
 
         private static byte[] SignOutside(HashObject hashObject, HashAlgorithmName algorithm)
