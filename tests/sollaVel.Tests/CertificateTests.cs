@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -72,11 +71,7 @@ namespace sollaVel.Tests
             {
                 var document = new XmlDocument { PreserveWhitespace = true };
                 document.LoadXml(Encoding.UTF8.GetString(Utils.CompressFile.Decompressbyte(Convert.FromBase64String(signed))));
-                var signature = (XmlElement)document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0];
-                var signedXml = new SignedXml(document);
-                signedXml.LoadXml(signature);
-                Assert.True(signedXml.CheckSignature(TestCertificate.User, true));
-                Assert.Equal("CKy_Dvi", signature.ParentNode.Name);
+                CloudCaTests.AssertSignedBy(document, TestCertificate.User, "CKy_Dvi");
             }
         }
 
