@@ -8,7 +8,7 @@ DATA=${DATA:-$HOME/sollavel-data}
 dotnet build -v q 002_sollaVel/sollaVel.csproj
 dotnet build -v q stubs/Server
 mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
-certmgr -list -c My | grep -q "Subject Name" || stubs/make-cert.sh "Token User" "$DATA/token"
+certmgr -list -c My | grep "Subject Name" >/dev/null || stubs/make-cert.sh "Token User" "$DATA/token"
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:99
   pgrep -x Xvfb >/dev/null || (Xvfb :99 -screen 0 1280x1024x24 &>/dev/null &)

@@ -60,7 +60,15 @@ namespace Fleck
             Task IWebSocketConnection.Send(string message)
             {
                 var done = new TaskCompletionSource<bool>();
-                SendAsync(message, sent => done.TrySetResult(sent));
+                try
+                {
+                    SendAsync(message, sent => done.TrySetResult(sent));
+                }
+                catch (InvalidOperationException ex)
+                {
+                    // The page has gone: the reply's task fails, as Fleck's does; it is no socket error.
+                    done.TrySetException(ex);
+                }
                 return done.Task;
             }
 

@@ -62,7 +62,7 @@ namespace sollaVel.Tests
         {
             var items = Enumerable.Range(0, 2).Select(i =>
                 Convert.ToBase64String(Utils.CompressFile.Compressbyte(Encoding.UTF8.GetBytes(
-                    "<HoSo>\n  <NoiDung><A>" + i + "</A></NoiDung>\n  <CKy_Dvi/>\n</HoSo>"))) + "`HoSo`CKy_Dvi").ToArray();
+                    "<HoSo>\n  <NoiDung><A>" + i + "</A><DiaChi>Số 1 Tràng Tiền\nHà Nội</DiaChi></NoiDung>\n  <CKy_Dvi/>\n</HoSo>"))) + "`HoSo`CKy_Dvi").ToArray();
             var reply = JObject.Parse(program.Send(JsonConvert.SerializeObject(new { nonce = "n4", initMsg = "01", command = "01", certBase64, message = items })));
 
             Assert.Equal("0", (string)reply["result"]);
@@ -72,6 +72,7 @@ namespace sollaVel.Tests
                 var document = new XmlDocument { PreserveWhitespace = true };
                 document.LoadXml(Encoding.UTF8.GetString(Utils.CompressFile.Decompressbyte(Convert.FromBase64String(signed))));
                 CloudCaTests.AssertSignedBy(document, TestCertificate.User, "CKy_Dvi");
+                Assert.Equal("Số 1 Tràng Tiền\nHà Nội", document.GetElementsByTagName("DiaChi")[0].InnerText);
             }
         }
 

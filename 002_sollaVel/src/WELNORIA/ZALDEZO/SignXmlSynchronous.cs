@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography.Xml;
 using System.Xml;
 
 namespace sollaVel.ZALDEZO
@@ -10,14 +11,20 @@ namespace sollaVel.ZALDEZO
     public class SignXmlSynchronous
     {
         /// <summary>
-        /// Replaces oldValue with newValue in the XML text of the elements named tagName (the whole document when empty).
+        /// Replaces oldValue with newValue in the XML text of the elements named tagName (when empty, of the
+        /// signature last added: the data it signed stays as it was digested).
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void replace(XmlDocument document, string oldValue, string newValue, string tagName)
         {
             if (string.IsNullOrEmpty(tagName))
             {
-                document.DocumentElement.InnerXml = document.DocumentElement.InnerXml.Replace(oldValue, newValue);
+                XmlNodeList signatures = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
+                if (signatures.Count > 0)
+                {
+                    XmlElement signature = (XmlElement)signatures.Item(signatures.Count - 1);
+                    signature.InnerXml = signature.InnerXml.Replace(oldValue, newValue);
+                }
                 return;
             }
             foreach (XmlElement element in document.GetElementsByTagName(tagName))
