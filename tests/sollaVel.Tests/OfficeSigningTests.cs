@@ -3,10 +3,12 @@ using System.Configuration;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
+using System.Runtime.Caching;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using Core.SignServer.Common;
@@ -61,6 +63,19 @@ namespace sollaVel.Tests
             byte[] wrong = TestCertificate.User.GetRSAPrivateKey().SignData(Encoding.UTF8.GetBytes("other"), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             Exception error = Assert.ThrowsAny<Exception>(() => OfficeRemoteSigning.SignFile(hash, certBase64, Convert.ToBase64String(wrong), "sha256"));
             Assert.Equal("Invalid signature value", error.Message);
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void OfficeRemoteSigningFreesTheFileWhenItsHashIsNeverSigned()
+        {
+            string path = MakeDocx();
+            OfficeRemoteSigning.HashFile(certBase64, path, null, template, "sha256");
+            Thread.Sleep(TimeSpan.FromSeconds(31));
+            Assert.Null(MemoryCache.Default.Get(path));
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+            }
             File.Delete(path);
         }
 

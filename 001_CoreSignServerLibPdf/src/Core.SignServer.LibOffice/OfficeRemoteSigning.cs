@@ -19,6 +19,8 @@ namespace Core.SignServer.LibOffice
     public class OfficeRemoteSigning
     {
 
+        private static readonly Random random = new Random();
+
         #region Functions
 
         /// <summary>
@@ -90,6 +92,8 @@ namespace Core.SignServer.LibOffice
             ObjectCache cache = MemoryCache.Default;
             CacheItemPolicy policy = new CacheItemPolicy();
             policy.AbsoluteExpiration = DateTime.Now.AddSeconds(30);
+            // Expired or evicted before SignFile took it: the package is closed, so the file is free again.
+            policy.RemovedCallback = removed => { if (removed.RemovedReason != CacheEntryRemovedReason.Removed) package.Close(); };
             cache.Add(filePath, cacheStuff, policy);
             
             HashObject ho = new HashObject();
@@ -122,10 +126,10 @@ namespace Core.SignServer.LibOffice
                     throw new Exception("Invalid signature value");
 
                 ObjectCache cache = MemoryCache.Default;
-                Dictionary<string, object> cacheStuff = (Dictionary<string, object>)cache.Get(hashObject.FilePath);
+                Dictionary<string, object> cacheStuff = (Dictionary<string, object>)cache.Remove(hashObject.FilePath);
 
-                package = (Package)cacheStuff["package"];
-                PackageDigitalSignatureManager dsm = (PackageDigitalSignatureManager)cacheStuff["pdsm"];
+                package = (Package)cacheStuff?["package"];
+                PackageDigitalSignatureManager dsm = (PackageDigitalSignatureManager)cacheStuff?["pdsm"];
 
                 if (package == null || dsm == null)
                     throw new Exception("Values not cached");
@@ -160,10 +164,9 @@ namespace Core.SignServer.LibOffice
         {
             StringBuilder sb = new StringBuilder();
             char ch;
-            Random random = new Random();
             for (int i = 0; i < sizeOfString; i++)
             {
-                ch = Convert.ToChar(Convert.ToInt32(random.Next(65, 90)));
+                ch = Convert.ToChar(Convert.ToInt32(random.Next(65, 91)));
                 sb.Append(ch);
             }
             return sb.ToString();
@@ -177,14 +180,16 @@ namespace Core.SignServer.LibOffice
         public static byte[] FileToByteArray(string fileName)
         {
             byte[] buff = null;
-            FileStream fs = new FileStream(fileName,
+            using (FileStream fs = new FileStream(fileName,
                                            FileMode.Open,
-                                           FileAccess.Read);
-            BinaryReader br = new BinaryReader(fs);
-            long numBytes = new FileInfo(fileName).Length;
-            buff = br.ReadBytes((int)numBytes);
-            fs.Close();
-            br.Close();
+                                           FileAccess.Read))
+            using (BinaryReader br = new BinaryReader(fs))
+            {
+                long numBytes = new FileInfo(fileName).Length;
+                buff = br.ReadBytes((int)numBytes);
+                fs.Close();
+                br.Close();
+            }
             return buff;
         }
         #endregion        

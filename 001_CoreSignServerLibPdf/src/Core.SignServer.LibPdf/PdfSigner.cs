@@ -42,6 +42,8 @@ namespace Core.SignServer.LibPdf
             {
                 try
                 {
+                    File.Delete(Path.GetTempPath() + hashObject.RandomID + ".tmp");
+                    File.Delete(Path.GetTempPath() + hashObject.RandomID + ".info");
                     //Old mode for older hash algorithms
                     hashAlgorithm = "1.3.14.3.2.26";
                     hashObject = CreateHash(sourcePath, certInBase64, sigInfo, signFieldName, signDate, companyName, hashAlgorithm);

@@ -27,10 +27,12 @@ namespace Core.SignServer.Common
         public byte[] Content { get; set; }
         public void SaveToDisk(string path)
         {
-            FileStream fs = new FileStream(path, FileMode.Create);
-            fs.Write(this.Content, 0, this.Content.Length);
-            fs.Flush();
-            fs.Close();
+            using (FileStream fs = new FileStream(path, FileMode.Create))
+            {
+                fs.Write(this.Content, 0, this.Content.Length);
+                fs.Flush();
+                fs.Close();
+            }
         }
     }
     public class Utils
@@ -45,6 +47,7 @@ namespace Core.SignServer.Common
 
         public static readonly string OfficeObjectID = "idOfficeObject";
         public static readonly string RT_OfficeDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
+        private static readonly Random rand = new Random();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void AddSignableItems(PackageRelationship relationship,
@@ -124,10 +127,9 @@ namespace Core.SignServer.Common
         {
             StringBuilder code = new StringBuilder();
             char ch;
-            Random rand = new Random();
             for (int i = 0; i < sizeOfString; i++)
             {
-                ch = Convert.ToChar(Convert.ToInt32(rand.Next(65, 90)));
+                ch = Convert.ToChar(Convert.ToInt32(rand.Next(65, 91)));
                 code.Append(ch);
             }
             return code.ToString();
@@ -142,14 +144,16 @@ namespace Core.SignServer.Common
         public static byte[] FileToByteArray(string fileName)
         {
             byte[] buff = null;
-            FileStream fs = new FileStream(fileName,
+            using (FileStream fs = new FileStream(fileName,
                                            FileMode.Open,
-                                           FileAccess.Read);
-            BinaryReader br = new BinaryReader(fs);
-            long numBytes = new FileInfo(fileName).Length;
-            buff = br.ReadBytes((int)numBytes);
-            fs.Close();
-            br.Close();
+                                           FileAccess.Read))
+            using (BinaryReader br = new BinaryReader(fs))
+            {
+                long numBytes = new FileInfo(fileName).Length;
+                buff = br.ReadBytes((int)numBytes);
+                fs.Close();
+                br.Close();
+            }
             return buff;
         }
         #endregion
