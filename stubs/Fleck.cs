@@ -26,7 +26,14 @@ namespace Fleck
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
         Action<Exception> OnError { get; set; }
+        IWebSocketConnectionInfo ConnectionInfo { get; }
         Task Send(string message);
+        void Close();
+    }
+
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
     }
 
     public class WebSocketServer
@@ -45,7 +52,7 @@ namespace Fleck
             server.Start();
         }
 
-        private class Connection : WebSocketBehavior, IWebSocketConnection
+        private class Connection : WebSocketBehavior, IWebSocketConnection, IWebSocketConnectionInfo
         {
             private Action onOpen = () => { };
             private Action onClose = () => { };
@@ -56,6 +63,12 @@ namespace Fleck
             Action IWebSocketConnection.OnClose { get => onClose; set => onClose = value; }
             Action<string> IWebSocketConnection.OnMessage { get => onMessage; set => onMessage = value; }
             Action<Exception> IWebSocketConnection.OnError { get => onError; set => onError = value; }
+
+            IWebSocketConnectionInfo IWebSocketConnection.ConnectionInfo => this;
+
+            string IWebSocketConnectionInfo.Origin => Context.Origin;
+
+            void IWebSocketConnection.Close() => Context.WebSocket.CloseAsync();
 
             Task IWebSocketConnection.Send(string message)
             {

@@ -1,7 +1,8 @@
 // Stand-in for the three servers sollaVel calls, which are not here, on 127.0.0.1 (default http://127.0.0.1:18080):
 // - the portal's file API (POST /portal/{resource}, JSON {"duongDan": "..."}): the file's content in base64, from --files;
 // - the declaration service (WCF ServiceReference.IServices.Process, SOAP 1.1, POST /Services.svc): gunzips the dossier,
-//   stores it in --store and answers the receipt "RECEIVED|functionCode|serviceId|sha256 of the dossier|stored file";
+//   stores it in --store (its inputParams beside it, in "stored file.params") and answers the receipt
+//   "RECEIVED|functionCode|serviceId|sha256 of the dossier|stored file";
 // - the Cloud CA (POST /cloudca/credentials/info, credentials/authorize, signatures/signHash): two RSA-2048 credentials
 //   kept in --cloudca, "cloud-user" (valid) and "cloud-expired" (its certificate has expired).
 // Options: --files, --store, --cloudca (folders; default <--data>/files, store, cloudca, --data default <temp>/sollavel-server),
@@ -109,6 +110,7 @@ app.MapPost("/Services.svc", async (HttpRequest request) =>
     string safeCode = string.Concat(functionCode.Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '.' ? c : '_'));
     string fileName = DateTime.Now.ToString("yyyyMMdd-HHmmss-fffffff") + "_" + safeCode + ".xml";
     await File.WriteAllBytesAsync(Path.Combine(storeDir, fileName), dossier);
+    await File.WriteAllTextAsync(Path.Combine(storeDir, fileName + ".params"), process.Element(tempuri + "inputParams")?.Value ?? "");
     string receipt = string.Join("|", "RECEIVED", functionCode, serviceId, Convert.ToHexStringLower(SHA256.HashData(dossier)), fileName);
     return Soap(new XElement(tempuri + "ProcessResponse",
         new XElement(tempuri + "ProcessResult", "0"),

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -73,6 +74,7 @@ namespace sollaVel.Tests
                 document.LoadXml(Encoding.UTF8.GetString(Utils.CompressFile.Decompressbyte(Convert.FromBase64String(signed))));
                 CloudCaTests.AssertSignedBy(document, TestCertificate.User, "CKy_Dvi");
                 Assert.Equal("Số 1 Tràng Tiền\nHà Nội", document.GetElementsByTagName("DiaChi")[0].InnerText);
+                Assert.Equal("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", document.GetElementsByTagName("SignatureMethod", SignedXml.XmlDsigNamespaceUrl)[0].Attributes["Algorithm"].Value);
             }
         }
 
@@ -93,6 +95,21 @@ namespace sollaVel.Tests
             string otherCertificate = File.ReadAllText("/etc/ssl/certs/ca-certificates.crt").Split(new[] { "-----" }, StringSplitOptions.None)[2];
             string error = program.Send(JsonConvert.SerializeObject(new { nonce = "n5", initMsg = "01", command = "01", certBase64 = otherCertificate.Replace("\n", ""), message = Convert.ToBase64String(new byte[32]) }));
             Assert.Contains("\"result\":\"101\"", error);
+
+            string hashMessage = JsonConvert.SerializeObject(new { nonce = "n5", initMsg = "01", command = "01", certBase64, message = Convert.ToBase64String(new byte[32]) });
+            Assert.Null(program.Send(hashMessage, 5, "http://other-site.example"));
+        }
+
+        [Fact]
+        public void Sign_Enveloped_BH_SignsInsideNodeKyUnderARelativeStartNode()
+        {
+            var document = new XmlDocument();
+            document.LoadXml("<HoSo><A>1</A><CKy_Dvi/></HoSo>");
+            string signed = null;
+            ZALDEZO.ZaldezoSign.Sign_Enveloped_BH(document, ref signed, TestCertificate.User, "CKy_Dvi", "sigid", "#sigid", "HoSo");
+            var result = new XmlDocument { PreserveWhitespace = true };
+            result.LoadXml(signed);
+            CloudCaTests.AssertSignedBy(result, TestCertificate.User, "CKy_Dvi");
         }
     }
 }

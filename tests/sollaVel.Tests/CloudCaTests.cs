@@ -59,6 +59,9 @@ namespace sollaVel.Tests
 
             string expired = program.Send(JsonConvert.SerializeObject(new { nonce = "n8", initMsg = "01", command = "33", message = new[] { Declaration("cloud-expired", 0) } }));
             Assert.Contains("\"result\":\"114\"", expired);
+
+            string notGzipped = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { IsCloudCa = true, CloudCa = new { credentialID = "cloud-user", token = "cloud-token" }, DataFile = Convert.ToBase64String(Encoding.UTF8.GetBytes("<HoSo><CKy_Dvi/></HoSo>")), NodeSign = "CKy_Dvi" })));
+            Assert.Contains("\"result\":\"103\"", program.Send(JsonConvert.SerializeObject(new { nonce = "n8", initMsg = "01", command = "33", message = new[] { notGzipped } }), 20));
         }
     }
 }

@@ -114,9 +114,14 @@ namespace sollaVel.Tests
 
             Assert.Equal("0", (string)reply["result"]);
             AssertDossierSigned((string)reply["message"][0], TestCertificate.User, "CKy");
+            string[] transaction = File.ReadAllText(Path.Combine(program.Data, "store", ((string)reply["message"][0]).Split('|').Last() + ".params")).Split(new[] { "//#" }, StringSplitOptions.None);
+            Assert.Equal("ZALDEZO_BHDT_SOCIAL/K1/600", transaction[8]);
 
             message[1] = Item(PdfToKhai, PortalFile(null, "PDF"));
             Assert.Contains("\"result\":\"102\"", program.Send(JsonConvert.SerializeObject(new { nonce = "n6", initMsg = "01", command = "14", certBase64, message })));
+
+            message[0] = Item(XmlToKhai, PortalFile(PortalXml("To khai"), "XML", "CKy"));
+            Assert.Contains("\"result\":\"103\"", program.Send(JsonConvert.SerializeObject(new { nonce = "n6", initMsg = "01", command = "14", certBase64, message }), 20));
         }
 
         [Fact]

@@ -16,7 +16,9 @@ namespace sollaVel.Tests
         [Fact]
         public void J1_MessageWithoutNonceGetsBadMessageAndEmptyOneNoReply()
         {
-            Assert.Contains("\"result\":\"100\"", program.Send("{\"x\":1}"));
+            var error = JObject.Parse(program.Send("{\"x\":1}"));
+            Assert.Equal("100", (string)error["result"]);
+            Assert.Equal(Core.SignServer.Dto.ErrorMsg.badMessage, (string)error["message"]);
             Assert.Null(program.Send("", 3));
         }
 

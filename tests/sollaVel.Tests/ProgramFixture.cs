@@ -49,13 +49,14 @@ namespace sollaVel.Tests
             throw new Exception("nothing listens on " + port);
         }
 
-        /// <summary>Sends one message; returns the first reply, or null when none came in time.</summary>
-        public string Send(string message, int timeoutSeconds = 60)
+        /// <summary>Sends one message from a page of origin; returns the first reply, or null when none came in time.</summary>
+        public string Send(string message, int timeoutSeconds = 60, string origin = "http://localhost")
         {
             string reply = null;
             using (var received = new ManualResetEventSlim())
             using (var socket = new WebSocketSharp.WebSocket("ws://127.0.0.1:2356/"))
             {
+                socket.Origin = origin;
                 socket.OnMessage += (sender, e) => { reply = reply ?? e.Data; received.Set(); };
                 socket.Connect();
                 socket.Send(message);

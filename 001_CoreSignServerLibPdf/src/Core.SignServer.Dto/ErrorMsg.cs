@@ -47,7 +47,7 @@ namespace Core.SignServer.Dto
         public const string StreamOutHeaderMsg = "{\"nonce\":\"";
         public const string StreamOutContentMsg = "\",\"result\":\"";
         public const string StreamOutInfoMsg = "\",";
-        public const string StreamOutResultMsg = "\",\"message\":\"";
+        public const string StreamOutResultMsg = "\",\"message\":";
         public const string StreamOutEndMsg = "}";
     }
 

@@ -84,7 +84,7 @@ namespace sollaVel
             }
             else
             {
-                var s = jMessage["dataType"].Value<string>();
+                var s = jMessage["dataType"]?.Value<string>() ?? string.Empty;
        
                 if (s.ToLower().Equals("signxml") || s.ToLower().Equals("signdata"))
                 {
@@ -92,6 +92,11 @@ namespace sollaVel
 
                     if (jMessage["msgData"].Type == JTokenType.Array) SignWithJArray(jMessage["msgData"].Value<JArray>());
                     else if (jMessage["msgData"].Type == JTokenType.String) SignXMLData(jMessage["msgData"].Value<string>());
+                }
+                else
+                {
+                    OpenErrorStandardStreamOut("Co loi phat sinh: Dinh dang chuoi msg_data", "CKS-0006");
+                    return 1;
                 }
 
                 return 0;
@@ -104,9 +109,9 @@ namespace sollaVel
             string JsonOpen = "{ ";
 
             string strs = JsonOpen +
-                 "\"_zlSignature\" : \"" + this.extensionNonce + "\", " +
+                 "\"_zlSignature\" : " + JsonConvert.ToString(this.extensionNonce) + ", " +
                  "\"result\": \"" + result + "\", " +
-                 "\"msgData\":\"" + msgdata + "\""
+                 "\"msgData\":" + JsonConvert.ToString(msgdata)
                  + " }"; 
 
             _responseCallback.Invoke(strs);
@@ -117,7 +122,7 @@ namespace sollaVel
             string JsonOpen = "{ ";
            
             string strs = JsonOpen +
-                 "\"_zlSignature\" : \"" + this.extensionNonce + "\", " +
+                 "\"_zlSignature\" : " + JsonConvert.ToString(this.extensionNonce) + ", " +
                  "\"result\": \"" + result + "\", " +
                  "\"msgData\": "+ message
 
@@ -210,6 +215,7 @@ namespace sollaVel
                      if (tempCert.GetSerialNumberString().ToUpper() == certificateToSign.GetSerialNumberString().ToUpper())
                      {
                         rsaCryptoService = (RSACryptoServiceProvider)tempCert.PrivateKey;
+                        this.certSerial = tempCert.SerialNumber;
                         if (rsaCryptoService == null){ throw new Exception("Không tìm thấy chứng thư số trên máy người dùng"); }
 
                         break;
@@ -217,6 +223,7 @@ namespace sollaVel
 
                 }
                 store.Close();
+                if (rsaCryptoService == null) { throw new Exception("Không tìm thấy chứng thư số trên máy người dùng"); }
             }
             catch (Exception e)
             {

@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Linq;
 
 using System.Net;
 using System.Net.Sockets;
@@ -27,14 +29,16 @@ namespace sollaVel
     {
      
         private static RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+        // Only the portal's pages (their origins, in the setting PortalOrigins) may have data signed.
+        private static string[] portalOrigins = ConfigurationManager.AppSettings["PortalOrigins"].Split(' ');
         public static bool ValidateServerCertificate(
                          object sender,
                          X509Certificate certificate,
                          X509Chain chain,
                          SslPolicyErrors sslPolicyErrors)
         {
-            // Chấp nhận chứng chỉ tự ký hoặc không đáng tin cậy
-            return true;
+            // Chỉ chấp nhận chứng chỉ hợp lệ và đáng tin cậy
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
         public static void Start(IntPtr hwndParent)
         {
@@ -48,7 +52,9 @@ namespace sollaVel
             {
                 socket.OnOpen = () => Console.WriteLine("Open!");
                 socket.OnClose = () => Console.WriteLine("Close!");
-                socket.OnMessage = message => { new TokenSigningSHA2((res) =>
+                socket.OnMessage = message => {
+                    if (!portalOrigins.Contains(socket.ConnectionInfo.Origin)) { socket.Close(); return; }
+                    new TokenSigningSHA2((res) =>
                 {
                     socket.Send(res);
                 }, hwndParent).OpenStandardStreamIn(message); };

@@ -94,7 +94,7 @@ namespace sollaVel.ZALDEZO
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ns", name);
             if (!xPath.StartsWith("/"))
-                xPath = "/ns:" + xPath;
+                xPath = "/" + xPath;
             return xDoc.SelectSingleNode(xPath.Replace("/", "/ns:"), nsmgr);
         }
 
@@ -142,6 +142,7 @@ namespace sollaVel.ZALDEZO
             }
             catch (Exception e)
             {
+                sollaVel.Utils.ErrorLog.WriteToErrorLog(fileLog, e.Message, e.StackTrace, "NULL", "");
                 return null;
             }
         }
@@ -159,7 +160,7 @@ namespace sollaVel.ZALDEZO
                 + thongTinToChuc.ky_ke_khai + SPLIT_CONTENT_MESSAGE_CHAR
                 + "BH" + SPLIT_CONTENT_MESSAGE_CHAR
                 + thongTinToChuc.so_luong_file + SPLIT_CONTENT_MESSAGE_CHAR
-                + string.Format("%s/{0}/{1}", "ZALDEZO_BHDT_SOCIAL", thongTinToChuc.key, thongTinToChuc.ma_thu_tuc) + SPLIT_CONTENT_MESSAGE_CHAR
+                + string.Format("{0}/{1}/{2}", "ZALDEZO_BHDT_SOCIAL", thongTinToChuc.key, thongTinToChuc.ma_thu_tuc) + SPLIT_CONTENT_MESSAGE_CHAR
                 + thongTinToChuc.username + SPLIT_CONTENT_MESSAGE_CHAR
                 + thongTinToChuc.to_chuc_id + SPLIT_CONTENT_MESSAGE_CHAR
                 + thongTinToChuc.ten_to_chuc + SPLIT_CONTENT_MESSAGE_CHAR
@@ -210,6 +211,7 @@ namespace sollaVel.ZALDEZO
             }
             catch (Exception e)
             {
+                sollaVel.Utils.ErrorLog.WriteToErrorLog(fileLog, e.Message, e.StackTrace, "NULL", "");
                 return null;
             }
         }

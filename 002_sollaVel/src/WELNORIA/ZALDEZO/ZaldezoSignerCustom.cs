@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -49,7 +50,7 @@ namespace sollaVel.ZALDEZO
         public SignedXml signDocumentV2(string signTagName, string signingTime, string dataId)
         {
             // Whitespace between elements is dropped when the signed XML is loaded again, so it is not signed.
-            foreach (XmlNode whitespace in document.SelectNodes("//text()[normalize-space(.) = '']"))
+            foreach (XmlNode whitespace in document.SelectNodes("//text()[normalize-space(.) = '']").Cast<XmlNode>().ToList())
             {
                 if (whitespace.NodeType == XmlNodeType.Whitespace)
                     whitespace.ParentNode.RemoveChild(whitespace);

@@ -146,6 +146,7 @@ namespace sollaVel.Utils
             catch (Exception ex)
             {
                 System.Console.WriteLine(ex.Message);
+                throw;
             }
             finally
             {

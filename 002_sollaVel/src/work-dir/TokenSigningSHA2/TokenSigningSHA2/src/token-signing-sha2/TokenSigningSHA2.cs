@@ -98,7 +98,7 @@ namespace sollaVel
                 return 0;
             }
 
-            string initMsg = msgObject["command"].Value<string>();
+            string initMsg = msgObject["command"]?.Value<string>();
             switch (initMsg)
             {
                 case "01":
@@ -127,7 +127,8 @@ namespace sollaVel
                     GetVersionByWebApp();
                     break;
                 default:
-                    break;
+                    OpenErrorStandardStreamOut(ErrorMsg.badMessage, ErrorCode.badMessage);
+                    return 1;
             }
 
             return 0;
@@ -141,7 +142,7 @@ namespace sollaVel
             string headerMsg = StreamOut.StreamOutHeaderMsg;
             string contentMsg = StreamOut.StreamOutContentMsg;
             string endMsg = StreamOut.StreamOutEndMsg;
-            string message = headerMsg + extensionNonce + contentMsg + result + StreamOut.StreamOutResultMsg + msgdata + endMsg;
+            string message = headerMsg + extensionNonce + contentMsg + result + StreamOut.StreamOutResultMsg + JsonConvert.ToString(msgdata) + endMsg;
             _responseCallback(message);
         }
 
@@ -246,11 +247,12 @@ namespace sollaVel
                     if (item.GetSerialNumberString().ToUpper() == x509Certificate.GetSerialNumberString().ToUpper())
                     {
                         certificate = item;
+                        certSerial = item.SerialNumber;
                         rsaCryptoService = (RSACryptoServiceProvider)certificate.PrivateKey;
                         var keys = certificate.SignatureAlgorithm.FriendlyName;
                         if (keys != null)
                         {
-                            if (keys.Contains("SHA256RSA"))
+                            if (keys.ToUpper().Contains("SHA256RSA"))
                             {
                                 _hashAlgorithmName = CONST.HASH_ALGORITHM_SHA256;
 
@@ -339,10 +341,11 @@ namespace sollaVel
                     {
                         Directory.CreateDirectory(dirCompressed);
                     }
+                    string fileId = Guid.NewGuid().ToString();
                     string fileXmlF = dirCompressed
-                                     + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], "XML", DateTime.Now.ToString("yyyyMMdd"));
+                                     + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], "XML", fileId);
                     string fileXmlT = dirCompressed
-                                     + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], "XML", DateTime.Now.ToString("yyyyMMdd"));
+                                     + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], "XMLT", fileId);
                     File.WriteAllText(fileXmlT, decodeStringFile);
                     string mlTBao = string.Empty;
                     byte[] fileSignature = null;
@@ -773,6 +776,7 @@ namespace sollaVel
             catch (Exception ex)
             {
                 ErrorLog.WriteToErrorLog(ZaldezoSign.fileLog, ex.Message, ex.StackTrace, "TokenSigningSHA2", "");
+                OpenErrorStandardStreamOut(ErrorMsg.ServerErr, ErrorCode.ServerError);
             }
         }
 
@@ -863,10 +867,13 @@ namespace sollaVel
                                 {
                                     try
                                     {
-                                        errorMsg = ZaldezoSign.Sign_Enveloped_BH(xmlDocument, ref mlTBao, certificate, strings[2],
+                                        xmlDocument = new XmlDocument { PreserveWhitespace = false };
+                                        xmlDocument.LoadXml(Encoding.UTF8.GetString(CompressFile.Decompressbyte(Convert.FromBase64String(xmlToKhai.DataFile))));
+                                        xmlDocument.PreserveWhitespace = true;
+                                        errorMsg = ZaldezoSign.Sign_Enveloped_BH(xmlDocument, ref mlTBao, certificate, xmlToKhai.NodeSign,
                                                                                        ConfigurationManager.AppSettings["TnUserSignXml"],
                                                                                        ConfigurationManager.AppSettings["pPinLockCode"],
-                                                                                       strings[1]);
+                                                                                       xmlToKhai.MaToKhai);
                                         bytes = Encoding.UTF8.GetBytes(mlTBao);
                                     }
                                     catch (Exception ex2)
@@ -1244,6 +1251,7 @@ namespace sollaVel
             catch (Exception ex)
             {
                 ErrorLog.WriteToErrorLog(ZaldezoSign.fileLog, ex.Message, ex.StackTrace, "TokenSigningSHA2", "");
+                OpenErrorStandardStreamOut(ErrorMsg.ServerErr, ErrorCode.ServerError);
                 throw ex;
             }
         }
@@ -1448,6 +1456,7 @@ namespace sollaVel
                                             PdfReader reader = new PdfReader(fileConvertPdf);
                                             PdfSigner pdfSigner = new PdfSigner();
                                             var numbOfPages = reader.NumberOfPages;
+                                            reader.Close();
 
                                             SignatureInfo sigInfo = new SignatureInfo();
 
@@ -1779,6 +1788,7 @@ namespace sollaVel
             catch (Exception ex)
             {
                 ErrorLog.WriteToErrorLog(ZaldezoSign.fileLog, ex.Message, ex.StackTrace, "TokenSigningSHA2", "");
+                OpenErrorStandardStreamOut(ErrorMsg.ServerErr, ErrorCode.ServerError);
                 throw ex;
             }
         }
@@ -1857,7 +1867,7 @@ namespace sollaVel
 
                 var signAlg = oX509Certificate.SignatureAlgorithm.FriendlyName;
 
-                if (signAlg.Contains("SHA256RSA"))
+                if (signAlg.ToUpper().Contains("SHA256RSA"))
                 {
                     outPut = "2.16.840.1.101.3.4.2.1";//sha256
                 }
@@ -1871,6 +1881,9 @@ namespace sollaVel
                         break;
                     case 32:
                         outPut = "2.16.840.1.101.3.4.2.1";//sha256
+                        break;
+                    case 48:
+                        outPut = "2.16.840.1.101.3.4.2.2";//sha384
                         break;
                     case 64:
                         outPut = "2.16.840.1.101.3.4.2.3";
