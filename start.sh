@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")"
 DATA=${DATA:-$HOME/sollavel-data}
-dotnet build -v q 002_sollaVel/sollaVel.csproj
+dotnet build -v q sollaVel/sollaVel.csproj
 dotnet build -v q stubs/Server
 mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
 certmgr -list -c My | grep "Subject Name" >/dev/null || stubs/make-cert.sh "Token User" "$DATA/token"
@@ -17,4 +17,4 @@ fi
 dotnet stubs/Server/bin/Debug/net10.0/Server.dll --data "$DATA" &
 trap 'kill $!' EXIT
 echo "portal files: $DATA/files   stored dossiers: $DATA/store"
-mono 002_sollaVel/bin/Debug/net48/sollaVel.exe
+mono sollaVel/bin/Debug/net48/sollaVel.exe
