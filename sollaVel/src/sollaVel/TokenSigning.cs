@@ -55,38 +55,38 @@ namespace sollaVel
             }
 
         }
-        public int OpenStandardStreamIn(string str1)
+        public int OpenStandardStreamIn(string message)
         {
-            if (string.IsNullOrWhiteSpace(str1))
+            if (string.IsNullOrWhiteSpace(message))
             {
                 return 1;
             }
             else
             {
-                if (!str1.Contains("messageType") || !str1.Contains("_zlSignature"))
+                if (!message.Contains("messageType") || !message.Contains("_zlSignature"))
                 {
                     OpenErrorStandardStreamOut("Co loi phat sinh: Dinh dang chuoi msg_data", "CKS-0006");
                     return 1;
                 }
             }
             string[] arrayMsg = new string[] { "##END##" };
-            foreach (string s in arrayMsg) str1 = str1.Replace(s, string.Empty);
+            foreach (string s in arrayMsg) message = message.Replace(s, string.Empty);
 
-            JObject jMessage = JsonConvert.DeserializeObject<JObject>(str1);
-            var stype = jMessage["messageType"].Value<string>();
+            JObject jMessage = JsonConvert.DeserializeObject<JObject>(message);
+            var messageType = jMessage["messageType"].Value<string>();
 
             this.extensionNonce = jMessage["_zlSignature"].Value<string>();
 
-            if (stype.Contains("DISCOVER"))
+            if (messageType.Contains("DISCOVER"))
             {
                 GetCertSerial();
                 return 0;
             }
             else
             {
-                var s = jMessage["dataType"]?.Value<string>() ?? string.Empty;
+                var dataType = jMessage["dataType"]?.Value<string>() ?? string.Empty;
        
-                if (s.ToLower().Equals("signxml") || s.ToLower().Equals("signdata"))
+                if (dataType.ToLower().Equals("signxml") || dataType.ToLower().Equals("signdata"))
                 {
                     certBase64= jMessage["cert_base64"].Value<string>();
 
@@ -192,9 +192,7 @@ namespace sollaVel
                 return;
             }
 
-            string cert_base64 = certBase64;
-            string serialNumber = certSerial;
-            OpenStandardMessageStreamOut("{\"cert_base64\":\"" + cert_base64+ "\", \"serialNumber\":\"" + serialNumber + "\"}","CKS-0000");
+            OpenStandardMessageStreamOut("{\"cert_base64\":\"" + certBase64+ "\", \"serialNumber\":\"" + certSerial + "\"}","CKS-0000");
         }
 
         private void GetPrivateKey(string certBase64Input)
@@ -242,7 +240,7 @@ namespace sollaVel
                 GetPrivateKey(certBase64);
      
                 JArray listSigned = new JArray();
-                foreach (var h in ((JToken)hashValue).Children())
+                foreach (var h in hashValue.Children())
                 {
                     string hs = (string)h;
 

@@ -71,23 +71,23 @@ namespace sollaVel
         #region OpenStandardStreamIn
         private string baseUrl = null;
         private string resourceLink = null;
-        public int OpenStandardStreamIn(string str1)
+        public int OpenStandardStreamIn(string message)
         {
 
-            if (string.IsNullOrWhiteSpace(str1)) return 1;
-            if (!str1.Contains("nonce") || !str1.Contains("initMsg"))
+            if (string.IsNullOrWhiteSpace(message)) return 1;
+            if (!message.Contains("nonce") || !message.Contains("initMsg"))
             {
                 OpenErrorStandardStreamOut(ErrorMsg.badMessage, ErrorCode.badMessage);
                 return 1;
             }
 
             string[] stringSeparators = new string[] { @"\" };
-            foreach (string item2 in stringSeparators)
+            foreach (string separator in stringSeparators)
             {
-                str1 = str1.Replace(item2, string.Empty);
+                message = message.Replace(separator, string.Empty);
             }
 
-            JObject msgObject = JsonConvert.DeserializeObject<JObject>(str1);
+            JObject msgObject = JsonConvert.DeserializeObject<JObject>(message);
 
             string messageInit = msgObject["initMsg"].Value<string>();
             extensionNonce = msgObject["nonce"].Value<string>();
@@ -98,8 +98,8 @@ namespace sollaVel
                 return 0;
             }
 
-            string initMsg = msgObject["command"]?.Value<string>();
-            switch (initMsg)
+            string command = msgObject["command"]?.Value<string>();
+            switch (command)
             {
                 case "01":
                 case "02":
@@ -249,10 +249,10 @@ namespace sollaVel
                         certificate = item;
                         certSerial = item.SerialNumber;
                         rsaCryptoService = (RSACryptoServiceProvider)certificate.PrivateKey;
-                        var keys = certificate.SignatureAlgorithm.FriendlyName;
-                        if (keys != null)
+                        var signAlg = certificate.SignatureAlgorithm.FriendlyName;
+                        if (signAlg != null)
                         {
-                            if (keys.ToUpper().Contains("SHA256RSA"))
+                            if (signAlg.ToUpper().Contains("SHA256RSA"))
                             {
                                 _hashAlgorithmName = CONST.HASH_ALGORITHM_SHA256;
 
@@ -317,21 +317,20 @@ namespace sollaVel
                 GetPrivateKey(certBase64);
                 JArray jArr = new JArray();
                 string errorMsg = "";
-                foreach (string xml in hashValue.Children())
+                foreach (string base64HashJson in hashValue.Children())
                 {
-                    string base64HashJson = xml;
                     string[] strings = base64HashJson.Split('`');
                     XmlDocument xmlDocument = new XmlDocument { PreserveWhitespace = false };
                     string decodeStringFile = Encoding.UTF8.GetString(Utils.CompressFile.Decompressbyte(Convert.FromBase64String(strings[0])));
                     xmlDocument.LoadXml(decodeStringFile);
                     xmlDocument.PreserveWhitespace = true;
-                    string id = string.Empty;
+                    string xmlSigned = string.Empty;
                     string nodeID = null;
 
                     X509Certificate x509CertificateFromCert = ZaldezoSign.GetX509Cert(certBase64); ;
                     X509Certificate[] certificates = new[] { x509CertificateFromCert };
 
-                    byte[] digestValue1 = null;
+                    byte[] digestValue = null;
                     byte[] bytes = null;
 
                     var dirCompressed = Application.StartupPath
@@ -356,27 +355,27 @@ namespace sollaVel
                             CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription),
                                     "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                         }
-                        digestValue1 = ZaldezoSign.CreateDigest(
+                        digestValue = ZaldezoSign.CreateDigest(
                                                         xmlDocument,
-                                                        ref id,
+                                                        ref xmlSigned,
                                                         certificates,
                                                         _hashAlgorithmName,
                                                         DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
                                                         nodeID,
                                                         strings[2]);
                         ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "Tạo Digest", "", "Tạo Digest", "");
-                        if (digestValue1 != null)
+                        if (digestValue != null)
                         {
                             using (RSA cryptoKey = certificate.GetRSAPrivateKey())
                             {
                                 ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "Tạo HASH_ALGORITHM", "", "Tạo Digest", "");
                                 if (_hashAlgorithmName == CONST.HASH_ALGORITHM_SHA1)
                                 {
-                                    fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+                                    fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
                                 }
                                 else
                                 {
-                                    fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                                    fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                                 }
 
                                 ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "Kết thúc tạo HASH_ALGORITHM", "", "Tạo Digest", "");
@@ -407,7 +406,7 @@ namespace sollaVel
 
                     if (fileSignature != null)
                     {
-                        bytes = ZaldezoSign.insertSignature(id, Convert.ToBase64String(fileSignature));
+                        bytes = ZaldezoSign.insertSignature(xmlSigned, Convert.ToBase64String(fileSignature));
                         ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "Tạo fileTmp", "", "Tạo Digest", "");
                     }
                     if (bytes == null)
@@ -456,12 +455,11 @@ namespace sollaVel
                 X509Certificate x509CertificateFromCert = ZaldezoSign.GetX509Cert(certBase64); 
                 X509Certificate[] certificates = new[] { x509CertificateFromCert };
 
-                byte[] digestValue1 = null;
+                byte[] digestValue = null;
                 byte[] bytes = null;
                 string errorMsg = string.Empty;
-                foreach (string items in hashValue.Children())
+                foreach (string hashJson in hashValue.Children())
                 {
-                    string hashJson = items;
                     string[] strings = hashJson.Split('`');
 
                     switch (strings[0])
@@ -479,7 +477,7 @@ namespace sollaVel
                                 string decodeStringFile = Encoding.UTF8.GetString(Convert.FromBase64String(xmlContent));
                                 xmlDocument.LoadXml(decodeStringFile);
                                 xmlDocument.PreserveWhitespace = true;
-                                string id = string.Empty;
+                                string xmlSigned = string.Empty;
                                 byte[] fileSignature = null;
                                 string mlTBao = string.Empty;
                                 try
@@ -489,26 +487,26 @@ namespace sollaVel
                                         CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription),
                                                 "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                                     }
-                                    digestValue1 = ZaldezoSign.CreateDigest(
+                                    digestValue = ZaldezoSign.CreateDigest(
                                                                     xmlDocument,
-                                                                    ref id,
+                                                                    ref xmlSigned,
                                                                     certificates,
                                                                     _hashAlgorithmName,
                                                                     DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
                                                                     nodeID,
                                                                     xmlToKhai.NodeSign);
                                     ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "Tạo Digest", "", "Tạo Digest", "");
-                                    if (digestValue1 != null)
+                                    if (digestValue != null)
                                     {
                                         using (RSA cryptoKey = certificate.GetRSAPrivateKey())
                                         {
                                             if (_hashAlgorithmName == CONST.HASH_ALGORITHM_SHA1)
                                             {
-                                                fileSignature = cryptoKey.SignHash(digestValue1,System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+                                                fileSignature = cryptoKey.SignHash(digestValue,System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
                                             }
                                             else
                                             {
-                                                fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                                                fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                                             }
                                         }
                                         ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "Kết thúc tạo Sign", "", "Tạo Digest", "");
@@ -538,7 +536,7 @@ namespace sollaVel
 
                                 if (fileSignature != null)
                                 {
-                                    bytes = ZaldezoSign.insertSignature(id, Convert.ToBase64String(fileSignature));
+                                    bytes = ZaldezoSign.insertSignature(xmlSigned, Convert.ToBase64String(fileSignature));
                                 }
                                 if (bytes == null)
                                 {
@@ -675,8 +673,8 @@ namespace sollaVel
                     xmlDocument.LoadXml(Encoding.UTF8.GetString(bytesHSIVAN));
                     xmlDocument.PreserveWhitespace = true;
                     bytes = null;
-                    digestValue1 = null;
-                    string id = string.Empty;
+                    digestValue = null;
+                    string xmlSigned = string.Empty;
 
                     byte[] fileSignature = null;
                     string mlTBao = string.Empty;
@@ -687,26 +685,26 @@ namespace sollaVel
                             CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription),
                                     "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                         }
-                        digestValue1 = ZaldezoSign.CreateDigest(
+                        digestValue = ZaldezoSign.CreateDigest(
                                                         xmlDocument,
-                                                        ref id,
+                                                        ref xmlSigned,
                                                         certificates,
                                                         _hashAlgorithmName,
                                                         DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
                                                         nodeID,
                                                         organization.node_ky);
                         ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "Tạo Digest", "", "Tạo Digest", "");
-                        if (digestValue1 != null)
+                        if (digestValue != null)
                         {
                             using (RSA cryptoKey = certificate.GetRSAPrivateKey())
                             {
                                 if (_hashAlgorithmName == CONST.HASH_ALGORITHM_SHA1)
                                 {
-                                    fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+                                    fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
                                 }
                                 else
                                 {
-                                    fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                                    fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                                 }
                             }
                             ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "Kết thúc tạo Sign", "", "Tạo Digest", "");
@@ -735,9 +733,9 @@ namespace sollaVel
 
                     if (fileSignature != null)
                     {
-                        bytes = ZaldezoSign.insertSignature(id, Convert.ToBase64String(fileSignature));
+                        bytes = ZaldezoSign.insertSignature(xmlSigned, Convert.ToBase64String(fileSignature));
                     }
-                    if (digestValue1 == null || bytes == null)
+                    if (digestValue == null || bytes == null)
                     {
                         ErrorLog.WriteToErrorLog(ZaldezoSign.fileLog, ErrorMsg.SignError, "", "TokenSigningSHA2", "");
                         OpenErrorStandardStreamOut(ErrorMsg.SignError, ErrorCode.HighSecUnauthorized);
@@ -798,7 +796,7 @@ namespace sollaVel
                                  + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], "XML", dateNow);
 
                 var lstHoSo = new List<FileToKhai>();
-                NoiDungDKLD hsdklvCTuCTuCTtruc = new NoiDungDKLD();
+                NoiDungDKLD noiDungDKLD = new NoiDungDKLD();
                 FileToKhai hsToKhai = new FileToKhai();
                 ChungTuDinhKem chungTuDinhKem;
                 XmlToKhai xmlToKhai = new XmlToKhai();
@@ -808,13 +806,12 @@ namespace sollaVel
                 X509Certificate x509CertificateFromCert = ZaldezoSign.GetX509Cert(certBase64);
                 X509Certificate[] certificates = new[] { x509CertificateFromCert };
 
-                byte[] digestValue1 = null;
+                byte[] digestValue = null;
                 byte[] bytes = null;
                 string errorMsg = string.Empty;
 
-                foreach (string items in hashValue.Children())
+                foreach (string hashJson in hashValue.Children())
                 {
-                    string hashJson = items;
                     string[] strings = hashJson.Split('`');
 
                     switch (strings[0])
@@ -822,7 +819,7 @@ namespace sollaVel
                         case SignDataType.XmlToKhai:
                             try
                             {
-                                var id = String.Empty;
+                                var xmlSigned = String.Empty;
                                 //Lấy dữ liệu
                                 xmlToKhai = new XmlToKhai();
                                 xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(strings[1])));
@@ -839,26 +836,26 @@ namespace sollaVel
                                         CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription),
                                                 "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                                     }
-                                    digestValue1 = ZaldezoSign.CreateDigest(
+                                    digestValue = ZaldezoSign.CreateDigest(
                                                                     xmlDocument,
-                                                                    ref id,
+                                                                    ref xmlSigned,
                                                                     certificates,
                                                                     _hashAlgorithmName,
                                                                     DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
                                                                     nodeID,
                                                                     xmlToKhai.NodeSign);
 
-                                    if (digestValue1 != null)
+                                    if (digestValue != null)
                                     {
                                         using (RSA cryptoKey = certificate.GetRSAPrivateKey())
                                         {
                                             if (_hashAlgorithmName == CONST.HASH_ALGORITHM_SHA1)
                                             {
-                                                fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+                                                fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
                                             }
                                             else
                                             {
-                                                fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                                                fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                                             }
                                         }
                                     }
@@ -883,7 +880,7 @@ namespace sollaVel
                                 }
                                 if (fileSignature != null)
                                 {
-                                    bytes = ZaldezoSign.insertSignature(id, Convert.ToBase64String(fileSignature));
+                                    bytes = ZaldezoSign.insertSignature(xmlSigned, Convert.ToBase64String(fileSignature));
                                 }
                                 if (bytes == null)
                                 {
@@ -966,21 +963,21 @@ namespace sollaVel
                             break;
 
                         case SignDataType.XmlToKhaiThongTinToChuc:
-                            hsdklvCTuCTuCTtruc = JsonConvert.DeserializeObject<NoiDungDKLD>(Encoding.UTF8.GetString(Convert.FromBase64String(strings[1])));
+                            noiDungDKLD = JsonConvert.DeserializeObject<NoiDungDKLD>(Encoding.UTF8.GetString(Convert.FromBase64String(strings[1])));
                             break;
                     }
                 }
                 if (lstHoSo.Count > 0)
                 {
                     //Tạo file xml Kê khai HS BH
-                    byte[] bytesHSIVAN = ZaldezoSign.GetHoSoDKLD(lstHoSo, hsdklvCTuCTuCTtruc);
+                    byte[] bytesHSIVAN = ZaldezoSign.GetHoSoDKLD(lstHoSo, noiDungDKLD);
 
                     XmlDocument xmlDocument = new XmlDocument { PreserveWhitespace = false };
                     xmlDocument.LoadXml(Encoding.UTF8.GetString(bytesHSIVAN));
                     xmlDocument.PreserveWhitespace = true;
                     bytes = null;
-                    digestValue1 = null;
-                    string id = string.Empty;
+                    digestValue = null;
+                    string xmlSigned = string.Empty;
                     byte[] fileSignature = null;
                     string mlTBao = string.Empty;
                     try
@@ -990,25 +987,25 @@ namespace sollaVel
                             CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription),
                                     "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                         }
-                        digestValue1 = ZaldezoSign.CreateDigest(
+                        digestValue = ZaldezoSign.CreateDigest(
                                                         xmlDocument,
-                                                        ref id,
+                                                        ref xmlSigned,
                                                         certificates,
                                                         _hashAlgorithmName,
                                                         DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
                                                         nodeID,
-                                                        hsdklvCTuCTuCTtruc.node_ky);
-                        if (digestValue1 != null)
+                                                        noiDungDKLD.node_ky);
+                        if (digestValue != null)
                         {
                             using (RSA cryptoKey = certificate.GetRSAPrivateKey())
                             {
                                 if (_hashAlgorithmName == CONST.HASH_ALGORITHM_SHA1)
                                 {
-                                    fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+                                    fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
                                 }
                                 else
                                 {
-                                    fileSignature = cryptoKey.SignHash(digestValue1, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                                    fileSignature = cryptoKey.SignHash(digestValue, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                                 }
                             }
                         }
@@ -1017,10 +1014,10 @@ namespace sollaVel
                     {
                         try
                         {
-                            errorMsg = ZaldezoSign.Sign_Enveloped_BH(xmlDocument, ref mlTBao, certificate, hsdklvCTuCTuCTtruc.node_ky,
+                            errorMsg = ZaldezoSign.Sign_Enveloped_BH(xmlDocument, ref mlTBao, certificate, noiDungDKLD.node_ky,
                                                                            ConfigurationManager.AppSettings["TnUserSignXml"],
                                                                            ConfigurationManager.AppSettings["pPinLockCode"],
-                                                                           hsdklvCTuCTuCTtruc.node_start);
+                                                                           noiDungDKLD.node_start);
                             bytes = Encoding.UTF8.GetBytes(mlTBao);
                         }
                         catch (Exception ex)
@@ -1031,7 +1028,7 @@ namespace sollaVel
 
                     if (fileSignature != null)
                     {
-                        bytes = ZaldezoSign.insertSignature(id, Convert.ToBase64String(fileSignature));
+                        bytes = ZaldezoSign.insertSignature(xmlSigned, Convert.ToBase64String(fileSignature));
                     }
                     if (bytes == null)
                     {
@@ -1041,7 +1038,7 @@ namespace sollaVel
                     }
                     
                     File.WriteAllBytes(fileXmlF, bytes);
-                    var giaodichToKhai = hsdklvCTuCTuCTtruc.noidung;
+                    var giaodichToKhai = noiDungDKLD.noidung;
                     try
                     {
                         if (resourceLink != null)
@@ -1118,14 +1115,14 @@ namespace sollaVel
                                  + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], dateNow, guid);
                                 var xmlDocument = new XmlDocument { PreserveWhitespace = true };
                                 xmlDocument.LoadXml(Encoding.UTF8.GetString(Utils.CompressFile.Decompressbyte(Convert.FromBase64String(xmlToKhai.DataFile))));
-                                String id = String.Empty;
+                                String xmlSigned = String.Empty;
                                 X509Certificate x509CertificateFromCert = ZaldezoSign.GetX509Cert(rs.cert.certificates[0]);
                                 X509Certificate[] certificates = new[] { x509CertificateFromCert };
                                 certBase64 =rs.cert.certificates[0];
                                 X509Certificate2 oX509Certificate = new X509Certificate2(Convert.FromBase64String(certBase64));
                                 var date = DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss");
                                 string nodeID = null;
-                                byte[] fileSignature = null;
+                                byte[] digestValue = null;
                                 CredentialAuthorizeResult outRs;
 
                                 var certValid = VerifyCert.VerifyCRL(oX509Certificate);
@@ -1142,9 +1139,9 @@ namespace sollaVel
                                         CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription),
                                                 "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                                     }
-                                    fileSignature = ZaldezoSign.CreateDigest(
+                                    digestValue = ZaldezoSign.CreateDigest(
                                                                xmlDocument,
-                                                               ref id,
+                                                               ref xmlSigned,
                                                                certificates,
                                                                CONST.HASH_ALGORITHM_SHA256,
                                                                date,
@@ -1157,7 +1154,7 @@ namespace sollaVel
                                     OpenErrorStandardStreamOut(ErrorMsg.SignError, ErrorCode.HighSecUnauthorized);
                                     return;
                                 }
-                                if (fileSignature == null)
+                                if (digestValue == null)
                                 {
                                     ErrorLog.WriteToErrorLog(ZaldezoSign.fileLog, ErrorMsg.SignError, "", "TokenSigningSHA2", "");
                                     OpenErrorStandardStreamOut(ErrorMsg.SignError, ErrorCode.HighSecUnauthorized);
@@ -1171,7 +1168,7 @@ namespace sollaVel
                                     credentialID = xmlToKhai.CloudCa.credentialID,
                                     numSignatures = 1,
                                     documents = new[] { document },
-                                    hash = new[] { Convert.ToBase64String(fileSignature) }
+                                    hash = new[] { Convert.ToBase64String(digestValue) }
                                 };
                                 var resultCredentails = RestSharpAPI.CallApiToCloudCa(urlCloudCa, "credentials/authorize", xmlToKhai.CloudCa.token, requestSignHash, Method.POST);
                                 if (!string.IsNullOrEmpty(resultCredentails))
@@ -1184,7 +1181,7 @@ namespace sollaVel
                                             credentialID = xmlToKhai.CloudCa.credentialID,
                                             SAD = outRs.SAD,
                                             documents = new[] { document },
-                                            hash = new[] { Convert.ToBase64String(fileSignature) },
+                                            hash = new[] { Convert.ToBase64String(digestValue) },
                                             hashAlgo = CONST.OID_NIST_SHA256,
                                             signAlgo = CONST.OID_RSA_RSA
                                         };
@@ -1195,7 +1192,7 @@ namespace sollaVel
                                             if (signResult != null)
                                             {
                                                 byte[] bytesSigned = ZaldezoSign.insertSignature(
-                                                                    id,
+                                                                    xmlSigned,
                                                                     signResult.signatures[0]);
                                                 File.WriteAllBytes(fileXmlF, bytesSigned);
                                                 var base64Hash = Convert.ToBase64String(Utils.CompressFile.Compressbyte(bytesSigned));
@@ -1278,9 +1275,8 @@ namespace sollaVel
                 CloudCa cloudCa = null;
                 object[] data = null;
 
-                foreach (string items in hashValue.Children())
+                foreach (string hashJson in hashValue.Children())
                 {
-                    string hashJson = items;
                     string[] strings = hashJson.Split('`');
                     string itemId = Guid.NewGuid().ToString();
 
@@ -1397,7 +1393,7 @@ namespace sollaVel
                             {
                                 Document document = new Document();
                                 string guid = Guid.NewGuid().ToString();
-                                byte[] fileSignature = null;
+                                byte[] digestValue = null;
                                 int i = 1;
                                 switch (item.LoaiFile)
                                 {
@@ -1408,25 +1404,25 @@ namespace sollaVel
                                             XmlDocument xmlDocument = new XmlDocument { PreserveWhitespace = false };
                                             xmlDocument.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(item.NoiDungFile)));
                                             xmlDocument.PreserveWhitespace = true;
-                                            string id = string.Empty;
+                                            string xmlSigned = string.Empty;
                                             if (_hashAlgorithmName == CONST.HASH_ALGORITHM_SHA256)
                                             {
                                                 CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription),
                                                         "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                                             }
-                                            fileSignature = ZaldezoSign.CreateDigest(
+                                            digestValue = ZaldezoSign.CreateDigest(
                                                                             xmlDocument,
-                                                                            ref id,
+                                                                            ref xmlSigned,
                                                                             certificates,
                                                                             CONST.HASH_ALGORITHM_SHA256,
                                                                             DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
                                                                             nodeID,
                                                                             "Signature");
 
-                                            if (fileSignature.Length > 0)
+                                            if (digestValue.Length > 0)
                                             {
-                                                hashObject.XmlSigned = id;
-                                                hashObject.HashValue = Convert.ToBase64String(fileSignature);
+                                                hashObject.XmlSigned = xmlSigned;
+                                                hashObject.HashValue = Convert.ToBase64String(digestValue);
                                                 document.document_id = guid;
                                                 document.document_name = item.TenFile;
                                                 hashF.Add(document);
@@ -1454,7 +1450,6 @@ namespace sollaVel
                                             var fileConvertPdf = dirCompressed + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], guid, dateNow);
                                             File.WriteAllBytes(fileConvertPdf, Convert.FromBase64String(item.NoiDungFile));
                                             PdfReader reader = new PdfReader(fileConvertPdf);
-                                            PdfSigner pdfSigner = new PdfSigner();
                                             var numbOfPages = reader.NumberOfPages;
                                             reader.Close();
 
@@ -1555,7 +1550,7 @@ namespace sollaVel
                                         SignHashResult signResult = JsonConvert.DeserializeObject<SignHashResult>(resultSigns);
                                         if (signResult != null)
                                         {
-                                            var newhasf = hashObjectF.ToArray();
+                                            var hashObjects = hashObjectF.ToArray();
                                             var j = 0;
                                             var l = 0;
                                             foreach (var item in lstHoSo)
@@ -1565,7 +1560,7 @@ namespace sollaVel
                                                     try
                                                     {
                                                         var bytesSigned = ZaldezoSign.insertSignature(
-                                                                                    newhasf[j].XmlSigned,
+                                                                                    hashObjects[j].XmlSigned,
                                                                                     signResult.signatures[l]);
                                                         item.DoDaiFile = bytesSigned.Length.ToString();
                                                         item.NoiDungFile = Convert.ToBase64String(bytesSigned);
@@ -1581,11 +1576,11 @@ namespace sollaVel
                                                 {
                                                     try
                                                     {
-                                                        var pdfSigner = dirCompressed + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], newhasf[j].RandomID, dateNow);
-                                                        PdfSigner.InsertSignature(newhasf[j].RandomID, Convert.FromBase64String(signResult.signatures[l])).SaveToDisk(pdfSigner);
-                                                        if (File.Exists(pdfSigner))
+                                                        var signedPdfPath = dirCompressed + string.Format(ConfigurationManager.AppSettings["KeyFileSignOriginal"], hashObjects[j].RandomID, dateNow);
+                                                        PdfSigner.InsertSignature(hashObjects[j].RandomID, Convert.FromBase64String(signResult.signatures[l])).SaveToDisk(signedPdfPath);
+                                                        if (File.Exists(signedPdfPath))
                                                         {
-                                                            var bytesSigned = File.ReadAllBytes(pdfSigner);
+                                                            var bytesSigned = File.ReadAllBytes(signedPdfPath);
                                                             item.DoDaiFile = bytesSigned.Length.ToString();
                                                             item.NoiDungFile = Convert.ToBase64String(bytesSigned);
                                                         }
@@ -1606,11 +1601,11 @@ namespace sollaVel
                                                 {
                                                     try
                                                     {
-                                                        if (OfficeRemoteSigning.SignFile(newhasf[j], certificate, signResult.signatures[l], CONST.HASH_ALGORITHM_SHA256)
-                                                            && File.Exists(newhasf[j].FilePath))
+                                                        if (OfficeRemoteSigning.SignFile(hashObjects[j], certificate, signResult.signatures[l], CONST.HASH_ALGORITHM_SHA256)
+                                                            && File.Exists(hashObjects[j].FilePath))
                                                         {
-                                                            File.SetAttributes(newhasf[j].FilePath, FileAttributes.ReadOnly);
-                                                            var bytesSigned = File.ReadAllBytes(newhasf[j].FilePath);
+                                                            File.SetAttributes(hashObjects[j].FilePath, FileAttributes.ReadOnly);
+                                                            var bytesSigned = File.ReadAllBytes(hashObjects[j].FilePath);
                                                             item.DoDaiFile = bytesSigned.Length.ToString();
                                                             item.NoiDungFile = Convert.ToBase64String(bytesSigned);
                                                         }
@@ -1635,22 +1630,22 @@ namespace sollaVel
                                             XmlDocument xmlDocument = new XmlDocument { PreserveWhitespace = false };
                                             xmlDocument.LoadXml(Encoding.UTF8.GetString(bytesHSIVAN));
                                             xmlDocument.PreserveWhitespace = true;
-                                            String id = string.Empty;
-                                            byte[] fileSignature = null;
+                                            String xmlSigned = string.Empty;
+                                            byte[] digestValue = null;
                                             if (_hashAlgorithmName == CONST.HASH_ALGORITHM_SHA256)
                                             {
                                                 CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription),
                                                         "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                                             }
-                                            fileSignature = ZaldezoSign.CreateDigest(
+                                            digestValue = ZaldezoSign.CreateDigest(
                                                                             xmlDocument,
-                                                                            ref id,
+                                                                            ref xmlSigned,
                                                                             certificates,
                                                                             CONST.HASH_ALGORITHM_SHA256,
                                                                             DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
                                                                             nodeID,
                                                                             organization.node_ky);
-                                            if (fileSignature == null)
+                                            if (digestValue == null)
                                             {
                                                 ErrorLog.WriteToErrorLog(ZaldezoSign.fileLog, ErrorMsg.SignError, "", "TokenSigningSHA2", "");
                                                 OpenErrorStandardStreamOut(ErrorMsg.ServerErr, ErrorCode.HighSecUnauthorized);
@@ -1664,7 +1659,7 @@ namespace sollaVel
                                                 credentialID = cloudCa.credentialID,
                                                 numSignatures = 1,
                                                 documents = new[] { document },
-                                                hash = new[] { Convert.ToBase64String(fileSignature) }
+                                                hash = new[] { Convert.ToBase64String(digestValue) }
                                             };
                                             var resultCredentails = RestSharpAPI.CallApiToCloudCa(urlCloudCa, "credentials/authorize", cloudCa.token, requestSignHash, Method.POST);
                                             if (!string.IsNullOrEmpty(resultCredentails))
@@ -1677,7 +1672,7 @@ namespace sollaVel
                                                         credentialID = cloudCa.credentialID,
                                                         SAD = outRs.SAD,
                                                         documents = new[] { document },
-                                                        hash = new[] { Convert.ToBase64String(fileSignature) },
+                                                        hash = new[] { Convert.ToBase64String(digestValue) },
                                                         hashAlgo = CONST.OID_NIST_SHA256,
                                                         signAlgo = CONST.OID_RSA_RSA
                                                     };
@@ -1688,7 +1683,7 @@ namespace sollaVel
                                                         if (signResult1 != null)
                                                         {
                                                             byte[] bytesSigned1 = ZaldezoSign.insertSignature(
-                                                                                        id,
+                                                                                        xmlSigned,
                                                                                         signResult1.signatures[0]);
                                                             File.WriteAllBytes(fileXmlF, bytesSigned1);
                                                             var giaodichToKhai = ZaldezoSign.TaoGiaoDichToKhai(organization);
@@ -1833,8 +1828,8 @@ namespace sollaVel
         {
             try
             {
-                int i = Convert.FromBase64String(hashValue).Length;
-                string oid = GetOID(i);
+                int length = Convert.FromBase64String(hashValue).Length;
+                string oid = GetOID(length);
                 GetPrivateKey(certBase64);
                 string result = Sign(hashValue, oid);
                 OpenStandardMessageStreamOut("\"message\":" + "\"" + result + "\"" + ",\"cert\" : \"" +
@@ -1869,7 +1864,7 @@ namespace sollaVel
 
                 if (signAlg.ToUpper().Contains("SHA256RSA"))
                 {
-                    outPut = "2.16.840.1.101.3.4.2.1";//sha256
+                    outPut = CONST.OID_NIST_SHA256;//sha256
                 }
             }
             else
@@ -1880,7 +1875,7 @@ namespace sollaVel
                         outPut = "1.3.14.3.2.26";//sha1
                         break;
                     case 32:
-                        outPut = "2.16.840.1.101.3.4.2.1";//sha256
+                        outPut = CONST.OID_NIST_SHA256;//sha256
                         break;
                     case 48:
                         outPut = "2.16.840.1.101.3.4.2.2";//sha384
@@ -1901,7 +1896,7 @@ namespace sollaVel
         /// </summary>
         /// <param name="oid">The hash algorithm to be used.</param>
         /// <returns>The signed hash in the form of a base64 encoded string.</returns>
-        private string Sign(String s, String oid)
+        private string Sign(String base64Hash, String oid)
         {
             String retVal = null;
             int counter = 0;
@@ -1911,7 +1906,7 @@ namespace sollaVel
                 try
                 {
                     counter++;
-                    retVal = Convert.ToBase64String(rsaCryptoService.SignHash(Convert.FromBase64String(s), oid));
+                    retVal = Convert.ToBase64String(rsaCryptoService.SignHash(Convert.FromBase64String(base64Hash), oid));
                     exception = null;
                 }
                 catch (Exception ex)
