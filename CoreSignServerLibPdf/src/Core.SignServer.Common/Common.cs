@@ -129,7 +129,7 @@ namespace Core.SignServer.Common
             char ch;
             for (int i = 0; i < sizeOfString; i++)
             {
-                ch = Convert.ToChar(Convert.ToInt32(rand.Next(65, 91)));
+                ch = Convert.ToChar(rand.Next(65, 91));
                 code.Append(ch);
             }
             return code.ToString();

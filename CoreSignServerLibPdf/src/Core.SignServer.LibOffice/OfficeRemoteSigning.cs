@@ -69,14 +69,14 @@ namespace Core.SignServer.LibOffice
 
                 DataObject dataObject = Utils.CreateOfficeObject(sigId, alg, signPlaceId, pathXml);
 
-                Reference r2 = new Reference("#" + Utils.OfficeObjectID);
+                Reference dataObjectReference = new Reference("#" + Utils.OfficeObjectID);
 
                 hash = dsm.HashDataFile(toSign,
                     signingCert,
                     selectors,
                     sigId,
                     new DataObject[] { dataObject },
-                    new Reference[] { r2 });
+                    new Reference[] { dataObjectReference });
             }
             catch (Exception ex)
             {
@@ -166,7 +166,7 @@ namespace Core.SignServer.LibOffice
             char ch;
             for (int i = 0; i < sizeOfString; i++)
             {
-                ch = Convert.ToChar(Convert.ToInt32(random.Next(65, 91)));
+                ch = Convert.ToChar(random.Next(65, 91));
                 sb.Append(ch);
             }
             return sb.ToString();
