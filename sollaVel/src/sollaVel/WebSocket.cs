@@ -66,7 +66,7 @@ namespace sollaVel
         }
         private static void RegisterInStartup()
         {
-            registryKey.SetValue("Token Signing Win7", System.Windows.Forms.Application.ExecutablePath.ToString());
+            registryKey.SetValue("Token Signing Win7", System.Windows.Forms.Application.ExecutablePath);
         }
     }
 }

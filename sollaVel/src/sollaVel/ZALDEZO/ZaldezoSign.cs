@@ -136,9 +136,7 @@ namespace sollaVel.ZALDEZO
                 hoso.CKy_Dvi = "";
                 hoso.NoiDung = noiDung;
 
-                string temp = sollaVel.Utils.CompressFile.GenerateXML(hoso);
-
-                return System.Text.Encoding.UTF8.GetBytes(temp);
+                return System.Text.Encoding.UTF8.GetBytes(sollaVel.Utils.CompressFile.GenerateXML(hoso));
             }
             catch (Exception e)
             {
@@ -294,8 +292,7 @@ namespace sollaVel.ZALDEZO
             string input = new StreamReader((transform.GetOutput(typeof(Stream))) as Stream).ReadToEnd();
             input = input.Replace("<QualifyingProperties",
                 "<QualifyingProperties xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"");
-            byte[] digest = encodeData(Encoding.UTF8.GetBytes(input), digestAlgorithm);
-            return digest;
+            return encodeData(Encoding.UTF8.GetBytes(input), digestAlgorithm);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -356,8 +353,7 @@ namespace sollaVel.ZALDEZO
             try
             {
                 byte[] crtArray = Convert.FromBase64String(CertStr);
-                X509Certificate cert = new X509Certificate(crtArray);
-                return cert;
+                return new X509Certificate(crtArray);
             }
             catch (Exception ex)
             {

@@ -11,8 +11,6 @@ namespace sollaVel.ZALDEZO
 {
     public class ZaldezoSignerCustom
     {
-        private const string RsaSha256Url = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
-        private const string Sha256Url = "http://www.w3.org/2001/04/xmlenc#sha256";
         private const string SignedPropertiesType = "http://uri.etsi.org/01903#SignedProperties";
 
         private XmlDocument document;
@@ -94,7 +92,7 @@ namespace sollaVel.ZALDEZO
             signedXml.SigningKey = privateKey;
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
             signedXml.SignedInfo.SignatureMethod = CONST.HASH_ALGORITHM_SHA256.Equals(digestAlgorithm)
-                ? RsaSha256Url : SignedXml.XmlDsigRSASHA1Url;
+                ? SignedXml.XmlDsigRSASHA256Url : SignedXml.XmlDsigRSASHA1Url;
             KeyInfo keyInfo = new KeyInfo();
             keyInfo.AddClause(new KeyInfoX509Data(certificate));
             signedXml.KeyInfo = keyInfo;
@@ -130,7 +128,7 @@ namespace sollaVel.ZALDEZO
 
         private string DigestUrl()
         {
-            return CONST.HASH_ALGORITHM_SHA256.Equals(digestAlgorithm) ? Sha256Url : SignedXml.XmlDsigSHA1Url;
+            return CONST.HASH_ALGORITHM_SHA256.Equals(digestAlgorithm) ? SignedXml.XmlDsigSHA256Url : SignedXml.XmlDsigSHA1Url;
         }
     }
 }
