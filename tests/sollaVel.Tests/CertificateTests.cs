@@ -45,7 +45,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J2_Command00ReturnsTheChosenCertificateAndCancelAnError()
+        public void Command00ReturnsTheChosenCertificateAndCancelAnError()
         {
             var reply = JObject.Parse(SelectCertificate("Return"));
             Assert.Equal("0", (string)reply["result"]);
@@ -59,7 +59,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J4_XmlArrayIsSignedWithTheUserCertificate()
+        public void XmlArrayIsSignedWithTheUserCertificate()
         {
             var items = Enumerable.Range(0, 2).Select(i =>
                 Convert.ToBase64String(Utils.CompressFile.Compressbyte(Encoding.UTF8.GetBytes(
@@ -79,7 +79,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J5_HashIsSignedWithTheUserKeyAndAnUnknownCertificateGetsAnError()
+        public void HashIsSignedWithTheUserKeyAndAnUnknownCertificateGetsAnError()
         {
             using (RSA publicKey = TestCertificate.User.GetRSAPublicKey())
             {

@@ -42,7 +42,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J8_XmlIsSignedThroughTheCloudCaAndAnExpiredCertificateGetsError114()
+        public void XmlIsSignedThroughTheCloudCaAndAnExpiredCertificateGetsError114()
         {
             var reply = JObject.Parse(program.Send(JsonConvert.SerializeObject(new { nonce = "n8", initMsg = "01", command = "33", message = new[] { Declaration("cloud-user", 0), Declaration("cloud-user", 1) } })));
 

@@ -48,7 +48,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J7_FirstLabourRegistrationIsSignedAndSubmitted()
+        public void FirstLabourRegistrationIsSignedAndSubmitted()
         {
             string xml = Convert.ToBase64String(Utils.CompressFile.Compressbyte(Encoding.UTF8.GetBytes("<ToKhai><A>1</A><CKy/></ToKhai>")));
             var message = new[]
@@ -101,7 +101,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J6_XmlPdfAndOfficeFilesFromThePortalAreSignedAndSubmitted()
+        public void XmlPdfAndOfficeFilesFromThePortalAreSignedAndSubmitted()
         {
             var message = new[]
             {
@@ -125,7 +125,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J9_FilesAndDossierAreSignedThroughTheCloudCaAndSubmitted()
+        public void FilesAndDossierAreSignedThroughTheCloudCaAndSubmitted()
         {
             var message = new[]
             {

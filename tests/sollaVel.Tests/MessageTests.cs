@@ -14,7 +14,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J1_MessageWithoutNonceGetsBadMessageAndEmptyOneNoReply()
+        public void MessageWithoutNonceGetsBadMessageAndEmptyOneNoReply()
         {
             var error = JObject.Parse(program.Send("{\"x\":1}"));
             Assert.Equal("100", (string)error["result"]);
@@ -23,7 +23,7 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void J3_Command10AnswersTheVersionFromTheVersionFile()
+        public void Command10AnswersTheVersionFromTheVersionFile()
         {
             var reply = JObject.Parse(program.Send("{\"nonce\":\"n1\",\"initMsg\":\"01\",\"command\":\"10\"}"));
             Assert.Equal("n1", (string)reply["nonce"]);

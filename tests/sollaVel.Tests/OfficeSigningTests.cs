@@ -18,7 +18,7 @@ using Xunit;
 namespace sollaVel.Tests
 {
     /// <summary>
-    /// Office signing (issue D) on a .docx made here: each signed package must still open and hold one XML signature
+    /// Office signing on a .docx made here: each signed package must still open and hold one XML signature
     /// whose SignatureValue, references and manifest digests verify, with the Office object.
     /// </summary>
     public class OfficeSigningTests
